@@ -46,6 +46,12 @@ namespace OptiHouse
             gameObject.AddComponent<DetailPieceLOD>();
             gameObject.AddComponent<ItemDropOptimizer>();
             gameObject.AddComponent<TerrainOptimizationHelper>();
+            gameObject.AddComponent<ClothOptimizer>();
+            gameObject.AddComponent<CraftingStationOptimizer>();
+            gameObject.AddComponent<ItemStandOptimizer>();
+            gameObject.AddComponent<LightShadowOptimizer>();
+            gameObject.AddComponent<PieceShadowCuller>();
+            gameObject.AddComponent<TamedAnimalOptimizer>();
 
             // Apply core patches
             _harmony = new Harmony(ModGUID);

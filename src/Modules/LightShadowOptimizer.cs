@@ -164,6 +164,13 @@ namespace OptiHouse.Modules
 
         private static void ManageScenePointLights()
         {
+            // Lights that a LightLod manages are budgeted through LightLod.m_shadowLimit instead.
+            foreach (Light light in FindObjectsByType<Light>(FindObjectsSortMode.None))
+            {
+                if (light.GetComponent<LightLod>() == null)
+                    RegisterLight(light);
+            }
+
             if (_registeredLights.Count == 0)
                 return;
 
