@@ -48,7 +48,7 @@ public class StartTests : PluginTest
     {
         File.WriteAllText(ConfigPath, File.ReadAllText(ConfigPath).Replace("StationCullDistance = 18", "StationCullDistance = 30"));
 
-        ModConfig.Init(new ConfigFile(ConfigPath, false));
+        ModConfig.Init(new ConfigFile(ConfigPath));
 
         Assert.Equal(30f, ModConfig.StationCullDistance.Value);
     }

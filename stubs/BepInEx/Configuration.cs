@@ -15,7 +15,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> m_fileValues = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             string section = "";
@@ -31,10 +31,6 @@ namespace BepInEx.Configuration
                 {
                     m_fileValues[(section, text.Substring(0, equals).Trim())] = text.Substring(equals + 1).Trim();
                 }
-            }
-            if (saveOnInit)
-            {
-                Save();
             }
         }
 

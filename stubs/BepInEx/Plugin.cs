@@ -30,7 +30,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
             Logger = new ManualLogSource(info.Name);
         }
 

@@ -86,7 +86,7 @@ public static class TerrainComp
 /// </summary>
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 
     public static MessageHud instance;
 
