@@ -53,7 +53,7 @@ public class StartTests : PluginTest
         Assert.Equal(30f, ModConfig.StationCullDistance.Value);
     }
 
-    public static void ForeignPostfix()
+    private static void ForeignPostfix()
     {
     }
 

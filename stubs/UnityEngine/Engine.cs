@@ -38,6 +38,7 @@ namespace UnityEngine
                 MonoBehaviour[] behaviours = s_objects.SelectMany(go => go.m_components).OfType<MonoBehaviour>().ToArray();
                 foreach (MonoBehaviour behaviour in behaviours)
                 {
+                    // Start goes once to those not started yet; the other messages to those started.
                     if (!behaviour.m_awoken || behaviour.m_destroyed || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy || behaviour.m_started == (message == "Start"))
                     {
                         continue;

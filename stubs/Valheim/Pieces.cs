@@ -28,7 +28,8 @@ public class PieceTable : MonoBehaviour
 }
 
 /// <summary>
-/// Checks its roof cover about once a second: a ray cast up that hits a piece or the ground.
+/// Checks its roof cover about once a second: a ray cast up that hits anything solid. The
+/// stand-in has no ash roofs.
 /// </summary>
 public class WearNTear : MonoBehaviour
 {
