@@ -275,6 +275,7 @@ public class LightLod : MonoBehaviour
 {
     public static int m_shadowLimit = -1;
     private static readonly HashSet<LightLod> m_lights = new HashSet<LightLod>();
+    private static float s_lastUpdateTime = -1f;
 
     public float m_lightDistance = 40f;
     public bool m_shadowLod = true;
@@ -291,7 +292,17 @@ public class LightLod : MonoBehaviour
 
     private void OnDestroy() => m_lights.Remove(this);
 
-    private void Update() => UpdateLights();
+    /// <summary>
+    /// The first light to update in a frame updates them all.
+    /// </summary>
+    private void Update()
+    {
+        if (s_lastUpdateTime != Time.time)
+        {
+            s_lastUpdateTime = Time.time;
+            UpdateLights();
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void UpdateLights()
