@@ -30,8 +30,9 @@ smelter.AddComponent<Smelter>();
 
 GameObject boar = new GameObject("Boar");
 boar.transform.position = new Vector3(-4f, 0f, 0f);
-new GameObject("Visual").transform.SetParent(boar.transform);
-boar.transform.Find("Visual").gameObject.AddComponent<Animator>();
+GameObject visual = new GameObject("Visual");
+visual.transform.SetParent(boar.transform);
+visual.AddComponent<Animator>();
 boar.AddComponent<Character>().m_tamed = true;
 boar.AddComponent<AnimalAI>();
 
