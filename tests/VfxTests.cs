@@ -21,12 +21,17 @@ public class VfxTests : PluginTest
     private static EffectList Effects(params string[] names) => new EffectList { m_effectPrefabs = names.Select(name => new EffectList.EffectData { m_prefab = Prefab(name), m_scale = true, m_attach = true }).ToArray() };
 
     [Fact]
-    public void Create_SuppressesCultivationAndDestruction_SpawnsTheRestAsTheGameWould_WithFasterParticles()
+    public void Create_SuppressesCultivationAndDestruction_SpawnsTheRestAsTheGameWould_WithParticlesFadedOnce()
     {
         Place<Camera>("camera", Vector3.zero);
         Transform parent = new GameObject("workbench").transform;
+        EffectList effects = Effects("vfx_cultivate", "vfx_wood_break", "vfx_Place_workbench");
+        GameObject prefab = effects.m_effectPrefabs[2].m_prefab;
+        ParticleSystem.MainModule prefabMain = prefab.GetComponent<ParticleSystem>().main;
+        prefabMain.startLifetimeMultiplier = 4f;
+        prefab.AddComponent<TimedDestruction>().m_timeout = 5f;
 
-        GameObject[] spawned = Effects("vfx_cultivate", "vfx_wood_break", "vfx_Place_workbench").Create(new Vector3(5f, 0f, 0f), Quaternion.identity, parent, 2f);
+        GameObject[] spawned = effects.Create(new Vector3(5f, 0f, 0f), Quaternion.identity, parent, 2f);
 
         GameObject effect = Assert.Single(spawned);
         Assert.Equal("vfx_Place_workbench(Clone)", effect.name);
@@ -34,8 +39,9 @@ public class VfxTests : PluginTest
         Assert.Equal(new Vector3(2f, 2f, 2f), effect.transform.localScale);
         Assert.Equal(parent, effect.transform.parent);
         ParticleSystem.MainModule main = effect.GetComponent<ParticleSystem>().main;
-        Assert.Equal(0.35f, main.startLifetimeMultiplier, 5);
+        Assert.Equal(1.4f, main.startLifetimeMultiplier, 5);
         Assert.Equal(1.5f, main.simulationSpeed, 5);
+        Assert.Equal(1.75f, effect.GetComponent<TimedDestruction>().m_timeout, 5);
     }
 
     [Fact]

@@ -42,8 +42,7 @@ public static class VFXOptimizer
             // Scale first, then cap. For example, 4 × 0.35 = 1.4 s stays, while 10 × 0.35 = 3.5 s
             // is capped to 2 s.
             main.startLifetimeMultiplier = Mathf.Min(main.startLifetimeMultiplier * lifetimeMult, maxLifetime);
-            // This multiplies rather than sets, so each call on the same object speeds the
-            // particles up again.
+            // This multiplies rather than sets, so each object must be faded only once.
             main.simulationSpeed *= simSpeed;
         }
 
@@ -176,6 +175,12 @@ public static class VFXOptimizer
 public static class EffectList_Create_Patch
 {
     /// <summary>
+    /// True while Create runs, so TimedDestruction's Awake patch leaves the spawned effects to the
+    /// postfix and they are faded once.
+    /// </summary>
+    internal static bool IsCreating;
+
+    /// <summary>
     /// Runs the original Create unless at least one listed effect would be suppressed. In that case
     /// it rebuilds the spawn loop below for the kept effects and skips the original.
     /// </summary>
@@ -190,6 +195,7 @@ public static class EffectList_Create_Patch
         ZDOID gamepadEffectsExclusiveToPlayer,
         ref GameObject[] __result)
     {
+        IsCreating = true;
         if (!OptiHousePlugin.IsOptimizationActive || 
             ModConfig.EnableVfxOptimization == null || 
             !ModConfig.EnableVfxOptimization.Value)
@@ -344,6 +350,7 @@ public static class EffectList_Create_Patch
     [HarmonyPostfix]
     public static void Postfix(ref GameObject[] __result)
     {
+        IsCreating = false;
         if (__result == null || __result.Length == 0)
             return;
 
@@ -367,10 +374,10 @@ public static class TimedDestruction_Awake_Patch
     [HarmonyPostfix]
     public static void Postfix(TimedDestruction __instance)
     {
-        if (__instance != null)
+        if (__instance != null && !EffectList_Create_Patch.IsCreating)
         {
-            // Every TimedDestruction that wakes is shortened, including ones not spawned through
-            // EffectList.
+            // A TimedDestruction that wakes outside EffectList.Create is shortened here; inside
+            // it, Create's postfix does it.
             VFXOptimizer.ApplyFastParticleFade(__instance.gameObject);
         }
     }
