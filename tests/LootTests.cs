@@ -1,3 +1,4 @@
+using HarmonyLib;
 using OptiHouse.Modules;
 using UnityEngine;
 using Xunit;
@@ -6,6 +7,8 @@ namespace OptiHouse.Tests;
 
 public class LootTests : PluginTest
 {
+    private static readonly AccessTools.FieldRef<ZDO, bool> Owned = AccessTools.FieldRefAccess<ZDO, bool>("m_owned");
+
     private static ItemDrop Loot(string name, int stack, Vector3 position, int quality = 1)
     {
         ItemDrop drop = Place<ItemDrop>(name, position, go => go.AddComponent<ZNetView>());
@@ -42,6 +45,24 @@ public class LootTests : PluginTest
 
         Assert.Equal(50, first.m_itemData.m_stack);
         Assert.Equal(15, second.m_itemData.m_stack);
+    }
+
+    [Fact]
+    public void Stacking_DropsOwnedByAnotherClientAreClaimedBeforeTheirStacksChange()
+    {
+        PlacePlayer(Vector3.zero);
+        ItemDrop receiver = Loot("$item_wood", 10, Vector3.zero);
+        Loot("$item_wood", 15, new Vector3(1f, 0f, 0f));
+        ItemDrop full = Loot("$item_stone", 30, new Vector3(20f, 0f, 0f));
+        ItemDrop donor = Loot("$item_stone", 35, new Vector3(21f, 0f, 0f));
+        Owned(receiver.GetComponent<ZNetView>().GetZDO()) = false;
+        Owned(donor.GetComponent<ZNetView>().GetZDO()) = false;
+
+        RunFor(2.6f);
+
+        Assert.Equal(25, receiver.m_itemData.m_stack);
+        Assert.Equal(50, full.m_itemData.m_stack);
+        Assert.Equal(15, donor.m_itemData.m_stack);
     }
 
     [Fact]

@@ -103,6 +103,7 @@ public class StructureTests : PluginTest
     {
         Player player = PlacePlayer(Vector3.zero);
         MeshRenderer pole = Place<Piece>("wood_pole", new Vector3(20f, 0f, 0f), go => go.AddComponent<MeshRenderer>()).GetComponent<MeshRenderer>();
+        MeshRenderer unshadowed = Place<Piece>("wood_pole", new Vector3(20f, 0f, 1f), go => go.AddComponent<MeshRenderer>().shadowCastingMode = ShadowCastingMode.Off).GetComponent<MeshRenderer>();
 
         RunFor(0.2f);
         Assert.Equal(ShadowCastingMode.Off, pole.shadowCastingMode);
@@ -114,6 +115,14 @@ public class StructureTests : PluginTest
         player.transform.position = new Vector3(8f, 0f, 0f);
         RunFor(0.2f);
         Assert.Equal(ShadowCastingMode.On, pole.shadowCastingMode);
+        Assert.Equal(ShadowCastingMode.Off, unshadowed.shadowCastingMode);
+
+        player.transform.position = new Vector3(-20f, 0f, 0f);
+        RunFor(0.2f);
+        ModConfig.EnablePieceShadowCulling.Value = false;
+        RunFor(0.1f);
+        Assert.Equal(ShadowCastingMode.On, pole.shadowCastingMode);
+        Assert.Equal(ShadowCastingMode.Off, unshadowed.shadowCastingMode);
 
         int tracked = PieceShadowCuller.TrackedPieceCount;
         Place<Piece>("wood_wall", Vector3.zero, go => go.AddComponent<MeshRenderer>());
@@ -129,7 +138,9 @@ public class StructureTests : PluginTest
         Player player = PlacePlayer(Vector3.zero);
         AddCollider(new GameObject("roof"), new Vector3(30f, 5f, 0f), new Vector3(4f, 0.2f, 4f));
         Renderer chair = Place<Piece>("piece_chair", new Vector3(30f, 0f, 0f), go => go.AddComponent<MeshRenderer>()).GetComponent<MeshRenderer>();
+        Renderer outdoorTable = Place<Piece>("piece_table", new Vector3(-30f, 0f, 0f), go => { go.AddComponent<MeshRenderer>(); AddCollider(go, new Vector3(-30f, 0.8f, 0f), new Vector3(2f, 0.1f, 1f)); }).GetComponent<MeshRenderer>();
         Assert.False(chair.enabled);
+        Assert.True(outdoorTable.enabled);
 
         player.transform.position = new Vector3(20f, 0f, 0f);
         RunFor(0.1f);

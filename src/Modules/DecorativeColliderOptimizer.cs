@@ -26,6 +26,10 @@ namespace OptiHouse.Modules
             public Transform Transform = null!;
             public Collider[] Colliders = null!;
             public bool CollidersCulled;
+            /// <summary>
+            /// The colliders this class turned off; one the game turned off itself stays off.
+            /// </summary>
+            public readonly HashSet<Collider> TurnedOff = new HashSet<Collider>();
         }
 
         private static readonly List<TrackedDecorativePiece> _trackedPieces = new List<TrackedDecorativePiece>();
@@ -179,9 +183,10 @@ namespace OptiHouse.Modules
                 for (int i = 0; i < tracked.Colliders.Length; i++)
                 {
                     Collider col = tracked.Colliders[i];
-                    if (col != null)
+                    if (col != null && col.enabled)
                     {
                         col.enabled = false;
+                        tracked.TurnedOff.Add(col);
                     }
                 }
                 tracked.CollidersCulled = true;
@@ -208,7 +213,7 @@ namespace OptiHouse.Modules
                     for (int i = 0; i < tracked.Colliders.Length; i++)
                     {
                         Collider col = tracked.Colliders[i];
-                        if (col != null)
+                        if (col != null && tracked.TurnedOff.Remove(col))
                         {
                             col.enabled = true;
                         }
@@ -242,6 +247,7 @@ namespace OptiHouse.Modules
                         if (col != null && col.enabled)
                         {
                             col.enabled = false;
+                            tracked.TurnedOff.Add(col);
                         }
                     }
                     tracked.CollidersCulled = true;
@@ -272,7 +278,7 @@ namespace OptiHouse.Modules
                     for (int j = 0; j < tracked.Colliders.Length; j++)
                     {
                         Collider col = tracked.Colliders[j];
-                        if (col != null && !col.enabled)
+                        if (col != null && tracked.TurnedOff.Remove(col))
                         {
                             col.enabled = true;
                         }

@@ -488,7 +488,7 @@ namespace OptiHouse.Modules
 
         /// <summary>
         /// Enclosed if WearNTear reports a roof. Otherwise an upward ray of 25 units, starting 0.15
-        /// above the piece position, counts any hit on the masked layers as cover.
+        /// above the piece position, counts any hit on the masked layers outside the piece as cover.
         /// </summary>
         public static bool IsEnclosedPiece(Piece? piece)
         {
@@ -526,9 +526,13 @@ namespace OptiHouse.Modules
                 layerMask = ~0; // Fallback to all layers
             }
 
-            if (Physics.Raycast(startPos, Vector3.up, out RaycastHit hit, 25f, layerMask, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(startPos, Vector3.up, 25f, layerMask, QueryTriggerInteraction.Ignore))
             {
-                return true;
+                // The piece's own colliders, such as a table top above its pivot, are no cover.
+                if (hit.collider != null && hit.collider.GetComponentInParent<Piece>() != piece)
+                {
+                    return true;
+                }
             }
 
             return false;

@@ -185,6 +185,13 @@ namespace OptiHouse.Modules
 
                         if (transfer > 0)
                         {
+                            // Only the owner's stack change is kept, so drop1 is claimed
+                            // before it grows, as drop2 is before it shrinks or goes.
+                            if (!nv1.IsOwner())
+                            {
+                                nv1.ClaimOwnership();
+                            }
+
                             // Add stack to master drop
                             drop1.SetStack(drop1.m_itemData.m_stack + transfer);
 
@@ -217,6 +224,10 @@ namespace OptiHouse.Modules
                             }
                             else
                             {
+                                if (!nv2.IsOwner())
+                                {
+                                    nv2.ClaimOwnership();
+                                }
                                 drop2.SetStack(drop2.m_itemData.m_stack - transfer);
                             }
 

@@ -175,6 +175,7 @@ namespace OptiHouse.Modules
                     // Clamped at zero so the summary count never goes negative.
                     if (item.IsCulled) _culledStandCount = Math.Max(0, _culledStandCount - 1);
                     _trackedStands.RemoveAt(_currentIndex);
+                    _standLookup.Remove(item.Stand.GetInstanceID());
                     // Step back so the next increment lands on the element that slid into this
                     // slot; at index 0 that element waits for the next lap.
                     if (_currentIndex > 0)

@@ -21,6 +21,10 @@ namespace OptiHouse.Modules
             public Transform Transform;
             public MeshRenderer Renderer;
             public bool ShadowsOff;
+            /// <summary>
+            /// The mode the renderer had before it was culled, which is what it gets back.
+            /// </summary>
+            public ShadowCastingMode OriginalMode;
         }
 
         private static readonly List<TrackedPiece> _trackedPieces = new List<TrackedPiece>();
@@ -111,6 +115,7 @@ namespace OptiHouse.Modules
                 {
                     if (!tp.ShadowsOff)
                     {
+                        tp.OriginalMode = tp.Renderer.shadowCastingMode;
                         tp.Renderer.shadowCastingMode = ShadowCastingMode.Off;
                         tp.ShadowsOff = true;
                     }
@@ -119,7 +124,7 @@ namespace OptiHouse.Modules
                 {
                     if (tp.ShadowsOff)
                     {
-                        tp.Renderer.shadowCastingMode = ShadowCastingMode.On;
+                        tp.Renderer.shadowCastingMode = tp.OriginalMode;
                         tp.ShadowsOff = false;
                     }
                 }
@@ -188,16 +193,16 @@ namespace OptiHouse.Modules
         }
 
         /// <summary>
-        /// Restores shadow casting back to On for all tracked renderers (triggered on mod disable / restore).
+        /// Gives culled renderers back the shadow mode they had (triggered on mod disable / restore).
         /// </summary>
         public static void RestoreAllShadows()
         {
             for (int i = 0; i < _trackedPieces.Count; i++)
             {
                 TrackedPiece tp = _trackedPieces[i];
-                if (tp.Renderer != null)
+                if (tp.Renderer != null && tp.ShadowsOff)
                 {
-                    tp.Renderer.shadowCastingMode = ShadowCastingMode.On;
+                    tp.Renderer.shadowCastingMode = tp.OriginalMode;
                     // ShadowsOff is reset too. If the feature comes back on, Update turns far
                     // renderers off again instead of assuming they still are.
                     tp.ShadowsOff = false;

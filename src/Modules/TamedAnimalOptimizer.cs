@@ -33,7 +33,10 @@ namespace OptiHouse.Modules
         /// BaseAI.
         /// </summary>
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<BaseAI, Character> _characterCache = new System.Runtime.CompilerServices.ConditionalWeakTable<BaseAI, Character>();
-        private static readonly HashSet<Animator> _modifiedAnimators = new HashSet<Animator>();
+        /// <summary>
+        /// Each animator switched here, with the mode it had, which is what it gets back.
+        /// </summary>
+        private static readonly Dictionary<Animator, AnimatorCullingMode> _modifiedAnimators = new Dictionary<Animator, AnimatorCullingMode>();
 
         // Private field accessor for timeSinceHurt to preserve natural taming behavior on mid-combat retaliation
         private static readonly AccessTools.FieldRef<BaseAI, float> TimeSinceHurtRef = AccessTools.FieldRefAccess<BaseAI, float>("m_timeSinceHurt");
@@ -121,7 +124,7 @@ namespace OptiHouse.Modules
             }
 
             // The distance is floored at 5 m. With the default 15 m, animators cull beyond 15 m
-            // (squared 225) and return to AlwaysAnimate inside 12.5 m (squared 156.25). Between
+            // (squared 225) and get back the mode they had inside 12.5 m (squared 156.25). Between
             // the two the current mode is kept.
             float cullDistance = ModConfig.TamedAnimalLodDistance != null ? Mathf.Max(5.0f, ModConfig.TamedAnimalLodDistance.Value) : 15.0f;
             float sqrCull = cullDistance * cullDistance;
@@ -162,17 +165,18 @@ namespace OptiHouse.Modules
                     culled++;
                     if (anim.cullingMode != AnimatorCullingMode.CullUpdateTransforms)
                     {
-                        anim.cullingMode = AnimatorCullingMode.CullUpdateTransforms;
                         // Only animators switched here are recorded, which limits
                         // RestoreAllAnimators to what this class changed.
-                        _modifiedAnimators.Add(anim);
+                        _modifiedAnimators[anim] = anim.cullingMode;
+                        anim.cullingMode = AnimatorCullingMode.CullUpdateTransforms;
                     }
                 }
                 else if (sqrDist < sqrRestoreThreshold)
                 {
-                    if (anim.cullingMode != AnimatorCullingMode.AlwaysAnimate)
+                    if (_modifiedAnimators.TryGetValue(anim, out AnimatorCullingMode original))
                     {
-                        anim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+                        anim.cullingMode = original;
+                        _modifiedAnimators.Remove(anim);
                     }
                 }
                 else
@@ -189,8 +193,14 @@ namespace OptiHouse.Modules
             CulledTamedAnimals = culled;
 
             // Unity's null comparison is true for destroyed objects, so animators of despawned
-            // animals drop out of the set.
-            _modifiedAnimators.RemoveWhere(a => a == null);
+            // animals drop out of the record.
+            foreach (Animator gone in new List<Animator>(_modifiedAnimators.Keys))
+            {
+                if (gone == null)
+                {
+                    _modifiedAnimators.Remove(gone);
+                }
+            }
         }
 
         public static Animator GetAnimator(Character character)
@@ -243,11 +253,11 @@ namespace OptiHouse.Modules
 
         public static void RestoreAllAnimators()
         {
-            foreach (Animator anim in _modifiedAnimators)
+            foreach (KeyValuePair<Animator, AnimatorCullingMode> pair in _modifiedAnimators)
             {
-                if (anim != null)
+                if (pair.Key != null)
                 {
-                    anim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+                    pair.Key.cullingMode = pair.Value;
                 }
             }
             _modifiedAnimators.Clear();

@@ -142,7 +142,16 @@ public class ItemDrop : MonoBehaviour
     {
     }
 
-    public void SetStack(int stack) => m_itemData.m_stack = stack;
+    /// <summary>
+    /// As with any networked object's data, only the owner's change is kept.
+    /// </summary>
+    public void SetStack(int stack)
+    {
+        if (GetComponent<ZNetView>().IsOwner())
+        {
+            m_itemData.m_stack = stack;
+        }
+    }
 
     public class ItemData
     {
