@@ -78,8 +78,8 @@ namespace OptiHouse.Modules
             // (squared 225) and come back only inside 12.5 m (squared 156.25). Between the two the
             // current state is kept, so a player standing near the line does not make renderers
             // toggle every pass.
-            float sqrRestore = Mathf.Max(0.0f, cullDistance - 2.5f);
-            float sqrRestoreThreshold = sqrRestore * sqrRestore;
+            float restoreDistance = Mathf.Max(0.0f, cullDistance - 2.5f);
+            float sqrRestoreThreshold = restoreDistance * restoreDistance;
 
             // Budget distance evaluations per frame (max 300)
             int toProcess = Mathf.Min(300, count);

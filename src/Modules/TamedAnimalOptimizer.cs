@@ -128,8 +128,8 @@ namespace OptiHouse.Modules
             // the two the current mode is kept.
             float cullDistance = ModConfig.TamedAnimalLodDistance != null ? Mathf.Max(5.0f, ModConfig.TamedAnimalLodDistance.Value) : 15.0f;
             float sqrCull = cullDistance * cullDistance;
-            float sqrRestore = Mathf.Max(0.0f, cullDistance - HysteresisMargin);
-            float sqrRestoreThreshold = sqrRestore * sqrRestore;
+            float restoreDistance = Mathf.Max(0.0f, cullDistance - HysteresisMargin);
+            float sqrRestoreThreshold = restoreDistance * restoreDistance;
 
             int tamed = 0;
             int culled = 0;
