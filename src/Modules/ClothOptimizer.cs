@@ -263,9 +263,9 @@ public class ClothOptimizer : MonoBehaviour
         float cullDistSqr = cullDistance * cullDistance;
         // Far cloths are disabled at once instead of simulating until the round-robin reaches
         // them.
-        bool flaggerActive = OptiHousePlugin.IsOptimizationActive &&
-                            ModConfig.EnableClothOptimization != null &&
-                            ModConfig.EnableClothOptimization.Value;
+        bool flagOn = OptiHousePlugin.IsOptimizationActive &&
+                      ModConfig.EnableClothOptimization != null &&
+                      ModConfig.EnableClothOptimization.Value;
 
         for (int i = 0; i < cloths.Length; i++)
         {
@@ -280,7 +280,7 @@ public class ClothOptimizer : MonoBehaviour
                 IsCulled = false
             };
 
-            if (flaggerActive)
+            if (flagOn)
             {
                 float distSqr = (entry.Transform.position - referencePos).sqrMagnitude;
                 if (distSqr > cullDistSqr)

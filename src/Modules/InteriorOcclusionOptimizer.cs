@@ -154,9 +154,9 @@ namespace OptiHouse.Modules
 
             // Round-robin budget of at most 300 pieces per frame. With 1200 tracked pieces each is
             // visited every 4 frames.
-            int piecesToChecks = Mathf.Min(300, count);
+            int piecesToCheck = Mathf.Min(300, count);
 
-            for (int i = 0; i < piecesToChecks; i++)
+            for (int i = 0; i < piecesToCheck; i++)
             {
                 // The index is advanced before reading and wraps to 0. It persists across frames,
                 // so each frame resumes where the last one stopped.

@@ -16,11 +16,11 @@ namespace OptiHouse.Modules
         private static ItemDropOptimizer? _instance;
         public static ItemDropOptimizer? Instance => _instance;
         public static int TotalDroppedItems => _allItemDrops.Count;
-        public static int MergedDropsCount => _stackedItemsCount;
+        public static int MergedDropsCount => _mergedDropsCount;
         public static int SleepingItemsCount => _sleepingRigidbodiesCount;
 
         private static readonly List<ItemDrop> _allItemDrops = new List<ItemDrop>();
-        private static int _stackedItemsCount = 0;
+        private static int _mergedDropsCount = 0;
         private static int _sleepingRigidbodiesCount = 0;
 
         private float _stackTimer = 0f;
@@ -39,7 +39,7 @@ namespace OptiHouse.Modules
         private void OnDestroy()
         {
             _allItemDrops.Clear();
-            _stackedItemsCount = 0;
+            _mergedDropsCount = 0;
             _sleepingRigidbodiesCount = 0;
             if (_instance == this)
             {
@@ -214,7 +214,7 @@ namespace OptiHouse.Modules
                                     UnityEngine.Object.Destroy(drop2.gameObject);
                                 }
                                 // Counts drops removed by merging, not item units moved.
-                                _stackedItemsCount++;
+                                _mergedDropsCount++;
 
                                 // Destruction completes at end of frame; keep the merged drop out of this pass
                                 _allItemDrops.RemoveAt(j);
@@ -261,8 +261,8 @@ namespace OptiHouse.Modules
             bool enablePhysicsSleep = ModConfig.EnableDroppedItemPhysicsSleep != null && ModConfig.EnableDroppedItemPhysicsSleep.Value;
             int activeSleeping = 0;
 
-            int patchCount = Mathf.Min(100, _allItemDrops.Count);
-            for (int i = 0; i < patchCount; i++)
+            int batchCount = Mathf.Min(100, _allItemDrops.Count);
+            for (int i = 0; i < batchCount; i++)
             {
                 _lodIndex++;
                 if (_lodIndex >= _allItemDrops.Count)

@@ -321,8 +321,8 @@ namespace OptiHouse.UI
             {
                 if (_pieceListField != null)
                 {
-                    var flats = _pieceListField.GetValue(null) as List<Piece>;
-                    if (flats != null) return flats.Count;
+                    var allPieces = _pieceListField.GetValue(null) as List<Piece>;
+                    if (allPieces != null) return allPieces.Count;
                 }
             }
             catch { }
