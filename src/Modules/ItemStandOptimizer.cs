@@ -322,12 +322,12 @@ namespace OptiHouse.Modules
             item.Lights.Clear();
 
             // Includes inactive children so effects that switch on later are also captured.
-            ParticleSystem[] p = item.Stand.GetComponentsInChildren<ParticleSystem>(true);
-            if (p != null)
+            ParticleSystem[] particleSystems = item.Stand.GetComponentsInChildren<ParticleSystem>(true);
+            if (particleSystems != null)
             {
-                for (int i = 0; i < p.Length; i++)
+                for (int i = 0; i < particleSystems.Length; i++)
                 {
-                    ParticleSystem ps = p[i];
+                    ParticleSystem ps = particleSystems[i];
                     if (ps == null)
                         continue;
                     item.Particles.Add(ps);
@@ -340,12 +340,12 @@ namespace OptiHouse.Modules
                 }
             }
 
-            Light[] l = item.Stand.GetComponentsInChildren<Light>(true);
-            if (l != null)
+            Light[] lights = item.Stand.GetComponentsInChildren<Light>(true);
+            if (lights != null)
             {
-                for (int i = 0; i < l.Length; i++)
+                for (int i = 0; i < lights.Length; i++)
                 {
-                    Light light = l[i];
+                    Light light = lights[i];
                     if (light != null)
                         item.Lights.Add(light);
                 }
