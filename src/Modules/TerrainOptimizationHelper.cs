@@ -114,7 +114,7 @@ public class TerrainOptimizationHelper : MonoBehaviour
     /// modifiers, and returns how many upgrades succeeded. A failure is logged for that heightmap
     /// and the pass continues with the next.
     /// </summary>
-    public static int CompactNearbyTerrain(float radius = 150f, int minModifierDensity = 3, bool showHudMessage = true)
+    public static int CompactNearbyTerrain(float radius = BaseRadius, int minModifierDensity = 3, bool showHudMessage = true)
     {
         if (Player.m_localPlayer == null)
         {

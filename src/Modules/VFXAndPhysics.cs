@@ -287,8 +287,7 @@ public static class EffectList_Create_Patch
                 if (baseParent != null && data.m_inheritParentScale)
                 {
                     // For example, a parent localScale of (2,2,2) with scale 1.5 gives (3,3,3).
-                    Vector3 localScale = baseParent.localScale * scale;
-                    go.transform.localScale = localScale;
+                    go.transform.localScale = baseParent.localScale * scale;
                 }
                 else
                 {

@@ -184,7 +184,7 @@ namespace OptiHouse.UI
                 liveSum += _frameTimeBuffer[idx];
             }
             // Frames divided by seconds. For example, 5 frames totalling 0.1 s give 50 FPS.
-            _liveFps = (float)liveSpan / Mathf.Max(0.0001f, liveSum);
+            _liveFps = liveSpan / Mathf.Max(0.0001f, liveSum);
 
             // Average over full buffer
             float totalSum = 0f;
@@ -195,7 +195,7 @@ namespace OptiHouse.UI
                 totalSum += _frameTimeBuffer[i];
                 _sortedBuffer[i] = _frameTimeBuffer[i];
             }
-            _avgFps = (float)_frameBufferCount / Mathf.Max(0.0001f, totalSum);
+            _avgFps = _frameBufferCount / Mathf.Max(0.0001f, totalSum);
             _avgFrameTimeMs = (totalSum / _frameBufferCount) * 1000f;
 
             // 1% Low (99th percentile frametime)
